@@ -196,7 +196,7 @@ namespace SharpPatcher
                     ms.Position = 0;
                     using (GZipStream stream = new GZipStream(ms, CompressionMode.Decompress))
                     {
-                        stream.Read(buffer, 0, buffer.Length);
+                        stream.ReadExactly(buffer, 0, buffer.Length);
                     }
 
                     FileStream decInputFile = new FileStream("dec_" + InputFileName, FileMode.CreateNew);
@@ -277,7 +277,7 @@ namespace SharpPatcher
             }
             Console.WriteLine("\n");
             Console.Write(" Press Enter to Continue...");
-            Console.ReadKey();
+            Console.ReadLine();
         }
     }
 }
