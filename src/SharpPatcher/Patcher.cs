@@ -32,8 +32,8 @@ namespace SharpPatcher
             {
                 try
                 {
-                    this.File1_Stream = new FileStream(File1, FileMode.Open);
-                    this.File2_Stream = new FileStream(File2, FileMode.Open);
+                    this.File1_Stream = new FileStream(File1, FileMode.Open, FileAccess.Read);
+                    this.File2_Stream = new FileStream(File2, FileMode.Open, FileAccess.Read);
                 }
                 catch (FileNotFoundException x)
                 {

@@ -49,6 +49,7 @@ namespace SharpPatcher.Tests
                 patched[i] ^= 0xFF;
             File.WriteAllBytes(Path.Combine(folder, "clean.bin"), clean);
             File.WriteAllBytes(Path.Combine(folder, "patched.bin"), patched);
+            File.SetAttributes(Path.Combine(folder, "clean.bin"), FileAttributes.ReadOnly);
 
             string output = Run(folder, "clean.bin", "patched.bin", "fix.pat");
 
