@@ -89,8 +89,8 @@ namespace SharpPatcher
         public bool BuildPatch(string OutputFileName)
         {
             Console.Write(" Building patch file... 0%");
-            byte[] _deltaPatch = ASCIIEncoding.UTF8.GetBytes("#POSX");
-            byte[] _deltaPos = ASCIIEncoding.UTF8.GetBytes("#POSY");
+            byte[] _deltaPos = ASCIIEncoding.UTF8.GetBytes("#POSX");
+            byte[] _deltaPatch = ASCIIEncoding.UTF8.GetBytes("#POSY");
             long modVal = Math.Max(this.OffsetByteTable.Count / 100, 1);
             try
             {
@@ -107,13 +107,13 @@ namespace SharpPatcher
                     if (((pair.Key - 1) != oldPos))
                     {
                         oldPos = pair.Key;
-                        fs.Write(_deltaPatch, 0, _deltaPatch.Length);
+                        fs.Write(_deltaPos, 0, _deltaPos.Length);
                         fs.Flush();
 
                         fs.Write(ASCIIEncoding.UTF8.GetBytes("" + oldPos), 0, ASCIIEncoding.UTF8.GetByteCount("" + oldPos));
                         fs.Flush();
 
-                        fs.Write(_deltaPos, 0, _deltaPos.Length);
+                        fs.Write(_deltaPatch, 0, _deltaPatch.Length);
                         fs.Flush();
 
                         fs.WriteByte(pair.Value);
